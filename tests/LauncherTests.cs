@@ -76,18 +76,24 @@ namespace Mivavan.Clients.Windows.Stub.Tests
             return captions;
         }
 
-        // Starts the built launcher on a boot XML whose boot DLL is this test assembly and whose boot method is MarkingBoot's bootMethodName.
-        private static Process StartLauncher(string folder, string bootMethodName)
+        // Writes a boot XML whose boot DLL is folder's Boot_1.0.0.0 and whose boot method is MarkingBoot's bootMethodName; returns its URL.
+        private static string WriteBootXml(string folder, string bootMethodName)
         {
             string bootXml = Path.Combine(folder, "boot4.xml");
             File.WriteAllText(bootXml,
                 "<BootInfo><DllsBaseUrl>" + new Uri(Path.Combine(folder, "dlls")).AbsoluteUri + "</DllsBaseUrl>" +
                 "<BootDllName>Boot_1.0.0.0</BootDllName>" +
                 "<BootTypeName>" + typeof(MarkingBoot).FullName + "</BootTypeName>" +
-                "<BootMethodName>" + bootMethodName + "</BootMethodName>" +
+                "<BootMethodName> " + bootMethodName + " </BootMethodName>" +
                 "<ErrorReportUrl>http://127.0.0.1:1/errors</ErrorReportUrl></BootInfo>");
+            return new Uri(bootXml).AbsoluteUri;
+        }
+
+        // Starts the built launcher as its users do, on the boot XML of WriteBootXml.
+        private static Process StartLauncher(string folder, string bootMethodName)
+        {
             string launcher = Path.Combine(Path.GetDirectoryName(TestDllPath), "Mivavan.Clients.Windows.Stub.exe");
-            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + launcher + "\" --boot:" + new Uri(bootXml).AbsoluteUri);
+            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + launcher + "\" --boot:" + WriteBootXml(folder, bootMethodName));
             startInfo.UseShellExecute = false;
             startInfo.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(folder, "data");
             return Process.Start(startInfo);
@@ -127,15 +133,11 @@ namespace Mivavan.Clients.Windows.Stub.Tests
         [Fact]
         public void BootInfo_ReadsEachValueFromItsTag()
         {
-            string bootXml = Path.Combine(MakeDllsFolder("unused"), "boot4.xml");
-            File.WriteAllText(bootXml,
-                "<BootInfo><DllsBaseUrl> http://host/dlls </DllsBaseUrl><BootDllName>Boot_2.0</BootDllName>" +
-                "<BootTypeName>A.Booter</BootTypeName><BootMethodName>Start</BootMethodName>" +
-                "<ErrorReportUrl>http://host/errors</ErrorReportUrl></BootInfo>");
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
-            BootInfo bootInfo = new BootInfo(new Uri(bootXml).AbsoluteUri);
+            BootInfo bootInfo = new BootInfo(WriteBootXml(folder, "Start"));
 
-            Assert.Equal(new[] { "http://host/dlls", "Boot_2.0", "A.Booter", "Start", "http://host/errors" },
+            Assert.Equal(new[] { new Uri(Path.Combine(folder, "dlls")).AbsoluteUri, "Boot_1.0.0.0", typeof(MarkingBoot).FullName, "Start", "http://127.0.0.1:1/errors" },
                 new[] { bootInfo.DllsBaseUrl, bootInfo.BootDllName, bootInfo.BootTypeName, bootInfo.BootMethodName, bootInfo.ErrorReportUrl });
         }
 
