@@ -21,6 +21,12 @@ namespace Mivavan.Clients.Windows.Stub
             Controls.Add(_label);
         }
 
+        protected override void SetVisibleCore(bool value)
+        {
+            base.SetVisibleCore(value);
+            Application.DoEvents();
+        }
+
         public void SetFilename(string filename)
         {
             _label.Text = "Downloading " + filename + "...";

@@ -20,6 +20,12 @@ namespace Mivavan.Clients.Windows.Stub
             Controls.Add(_pictureBox);
         }
 
+        protected override void SetVisibleCore(bool value)
+        {
+            base.SetVisibleCore(value);
+            Application.DoEvents();
+        }
+
         public void SetImage()
         {
             _pictureBox.Image = Image.FromStream(typeof(SplashScreenForm).Assembly.GetManifestResourceStream("Mivavan.Clients.Windows.Stub.Resources.Splash.png"));
