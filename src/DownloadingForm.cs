@@ -21,6 +21,7 @@ namespace Mivavan.Clients.Windows.Stub
             Controls.Add(_label);
         }
 
+        // Shown outside a message loop: under Mono the window maps and paints only once its messages are pumped.
         protected override void SetVisibleCore(bool value)
         {
             base.SetVisibleCore(value);
