@@ -71,6 +71,9 @@ namespace Mivavan.Clients.Windows.Stub
                 return null;
 
             AssemblyName assemblyName = new AssemblyName(args.Name);
+            if (assemblyName.Version == null)
+                return null;
+
             string dllName = assemblyName.Name + "_" + assemblyName.Version.ToString();
             return GetAssembly(dllName);
         }
