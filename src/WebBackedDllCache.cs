@@ -90,16 +90,18 @@ namespace Mivavan.Clients.Windows.Stub
                 downloadingForm.SetFilename(assemblyName);
                 downloadingForm.Show();
                 downloadingForm.Update();
+                string tempFileName1 = null;
+                string downloadedAndUnzippedDrivePathAndFilename = null;
                 try
                 {
-                    string tempFileName1 = Path.GetTempFileName();
+                    tempFileName1 = Path.GetTempFileName();
 
                     // Download the dll for sure
                     string zippedDllUrl = GetZippedDllUrl(assemblyName);
                     WebClient webClient = new WebClient();
                     webClient.DownloadFile(zippedDllUrl, tempFileName1);
 
-                    string downloadedAndUnzippedDrivePathAndFilename = Path.GetTempFileName();
+                    downloadedAndUnzippedDrivePathAndFilename = Path.GetTempFileName();
 
                     using (GZipStream gzip = new GZipStream(File.OpenRead(tempFileName1), CompressionMode.Decompress))
                     {
@@ -119,14 +121,6 @@ namespace Mivavan.Clients.Windows.Stub
                     }
 
                     File.Copy(downloadedAndUnzippedDrivePathAndFilename, GetCachePathAndFilename(assemblyName));
-
-                    // Try to be sure that these files go away...
-                    try
-                    {
-                        File.Delete(tempFileName1);
-                        File.Delete(downloadedAndUnzippedDrivePathAndFilename);
-                    }
-                    catch (Exception) { }
                 }
                 catch (Exception)
                 {
@@ -135,6 +129,14 @@ namespace Mivavan.Clients.Windows.Stub
                 finally
                 {
                     downloadingForm.Close();
+
+                    // Try to be sure that these files go away...
+                    try
+                    {
+                        File.Delete(tempFileName1);
+                        File.Delete(downloadedAndUnzippedDrivePathAndFilename);
+                    }
+                    catch (Exception) { }
                 }
             }
             return Assembly.LoadFrom(dllFilename);
