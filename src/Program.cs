@@ -58,7 +58,12 @@ namespace Mivavan.Clients.Windows.Stub
                 catch (Exception)
                 {
                     // It's possible that the boot dll has gotten corrupted somehow so let's invalidate it from the cache
-                    _webBackedDllCache.Toss(_bootInfo.BootDllName);
+                    // (Windows won't delete a dll that is loaded; a failed toss mustn't hide the error that got us here)
+                    try
+                    {
+                        _webBackedDllCache.Toss(_bootInfo.BootDllName);
+                    }
+                    catch (Exception) { }
                     throw;
                 }
             });
