@@ -90,20 +90,20 @@ namespace Mivavan.Clients.Windows.Stub
                 downloadingForm.SetFilename(assemblyName);
                 downloadingForm.Show();
                 downloadingForm.Update();
-                string tempFileName1 = null;
+                string downloadedZippedDrivePathAndFilename = null;
                 string downloadedAndUnzippedDrivePathAndFilename = null;
                 try
                 {
-                    tempFileName1 = Path.GetTempFileName();
+                    downloadedZippedDrivePathAndFilename = Path.GetTempFileName();
 
                     // Download the dll for sure
                     string zippedDllUrl = GetZippedDllUrl(assemblyName);
                     WebClient webClient = new WebClient();
-                    webClient.DownloadFile(zippedDllUrl, tempFileName1);
+                    webClient.DownloadFile(zippedDllUrl, downloadedZippedDrivePathAndFilename);
 
                     downloadedAndUnzippedDrivePathAndFilename = Path.GetTempFileName();
 
-                    using (GZipStream gzip = new GZipStream(File.OpenRead(tempFileName1), CompressionMode.Decompress))
+                    using (GZipStream gzip = new GZipStream(File.OpenRead(downloadedZippedDrivePathAndFilename), CompressionMode.Decompress))
                     {
                         using (FileStream finalFile = new FileStream(downloadedAndUnzippedDrivePathAndFilename, FileMode.Create, FileAccess.Write))
                         {
@@ -133,7 +133,7 @@ namespace Mivavan.Clients.Windows.Stub
                     // Try to be sure that these files go away...
                     try
                     {
-                        File.Delete(tempFileName1);
+                        File.Delete(downloadedZippedDrivePathAndFilename);
                         File.Delete(downloadedAndUnzippedDrivePathAndFilename);
                     }
                     catch (Exception) { }
