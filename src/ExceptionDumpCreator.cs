@@ -26,7 +26,7 @@ namespace Mivavan.Clients.Windows.Stub
             writer.WriteLine("User         : " + Environment.UserName);
             writer.WriteLine("Computer     : " + Environment.MachineName);
             writer.WriteLine("OS           : " + Environment.OSVersion.ToString());
-            writer.WriteLine("Culture      : " + System.Globalization.CultureInfo.CurrentCulture.Name);
+            writer.WriteLine("Culture      : " + CultureInfo.CurrentCulture.Name);
             writer.WriteLine("Processors   : " + Environment.ProcessorCount);
             writer.WriteLine("Working Set  : " + Environment.WorkingSet);
             writer.WriteLine("Framework    : " + Environment.Version);
@@ -34,11 +34,11 @@ namespace Mivavan.Clients.Windows.Stub
             writer.WriteLine("------------------------------------------------------------------------------");
             writer.WriteLine("Exception Information");
             writer.WriteLine("------------------------------------------------------------------------------");
-            writer.WriteLine("Source       : " + exception.Source.ToString().Trim());
-            writer.WriteLine("Method       : " + exception.TargetSite.Name.ToString());
+            writer.WriteLine("Source       : " + exception.Source.Trim());
+            writer.WriteLine("Method       : " + exception.TargetSite.Name);
             writer.WriteLine("Type         : " + exception.GetType().ToString());
             writer.WriteLine("Error        : " + GetExceptionStack(exception));
-            writer.WriteLine("Stack Trace  : " + exception.StackTrace.ToString().Trim());
+            writer.WriteLine("Stack Trace  : " + exception.StackTrace.Trim());
             writer.WriteLine("------------------------------------------------------------------------------");
             writer.WriteLine("Loaded Modules");
             writer.WriteLine("------------------------------------------------------------------------------");
